@@ -136,6 +136,29 @@ namespace Tests
 			Assert.Contains(fx.WaitForLines(fx.LogFile, l => l.Any(e => e.EndsWith(failed))), l => l.EndsWith(failed));
 			Assert.Equal(roll, fx.WaitForLines(fx.PrinterFile, l => true));
 		}
+
+		[Theory]
+		[InlineData("PAPERFEED|abc", false)]
+		[InlineData("PAPERFEED", false)]
+		[InlineData("SELL|a|b|1|2|3|x", false)]
+		[InlineData("SETDATETIME|notadate", false)]
+		[InlineData("DAILYREPORT|x", false)]
+		[InlineData("OPENTILL|", false)]
+		[InlineData("PAPERFEED|3", true)]
+		[InlineData("CLOSEFISCALCHECK", true)]
+		[InlineData("OPENNONFISCALCHECK", true)]
+		[InlineData("CLOSENONFISCALCHECK", true)]
+		[InlineData("DESTROY", true)]
+		public void CheckerTypesEveryArgumentOfThePattern(string line, bool passes)
+		{
+			FP_Queue_Element fpqe = new FP_Queue_Element(0);
+			fpqe.CmdQueue.Enqueue(line);
+			FPCommandSyntaxChecker checker = new FPCommandSyntaxChecker();
+			checker.InitPattern();
+			checker.CheckQueue(ref fpqe);
+			Assert.True(fpqe.Tested);
+			Assert.Equal(passes, fpqe.TestPassed);
+		}
 	}
 
 	public class ClientTests

@@ -29,7 +29,7 @@ namespace ISFP3530_2_Server
 			// value.
 			try
 			{
-				for (i=1; i < pat_arr.GetLength(0);i++)
+				for (i=1; i <= pat_arr.GetLength(0) && pattern != "";i++)
 				{
 					pt = pat_arr[i-1].Substring(0,1);
 					if (pt == pt.ToUpper())

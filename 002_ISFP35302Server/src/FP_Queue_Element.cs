@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 
 namespace ISFP3530_2_Server

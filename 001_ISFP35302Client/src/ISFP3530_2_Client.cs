@@ -62,11 +62,15 @@ namespace ISFP3530_2_Client
 
 		/// <summary>
 		/// Builds one protocol line from a command name and its fields, separated by '|'. Fields
-		/// are not escaped, so a '|' inside text such as a receipt line shifts every later field.
+		/// are not escaped, so a field that holds a '|' or a line break, which would shift every
+		/// later field or split the line, throws ArgumentException before anything is written.
 		/// </summary>
 		string Join(params string[] CmdParameters) {
 			string s = ""; 
 			foreach (string str in CmdParameters) {
+				if (str != null && str.IndexOfAny(new char[] { sep, '\r', '\n' }) >= 0) {
+					throw new ArgumentException("A field may not hold '|' or a line break");
+				}
 				s += str;
 				s += '|';
 			}
@@ -116,7 +120,7 @@ namespace ISFP3530_2_Client
 		/// <summary>
 		/// Sends DESTROY, flushes it, and releases the writer, stream and socket in that order; the
 		/// flush must come before disposal for the final command to leave the buffer. Any failure
-		/// is logged and reported as false.
+		/// is logged and reported as false, and the socket, with its stream, is closed all the same.
 		/// </summary>
 		public bool Destroy()
 		{
@@ -126,11 +130,12 @@ namespace ISFP3530_2_Client
 				sw.Dispose();
 				ns.Flush();
 				ns.Dispose();
-				s.Close();
 				return true;
 			} catch (Exception ex) {
 				EventLog.WriteEntry(ProductName, ex.ToString());
 				return false;
+			} finally {
+				s.Close();
 			}
 		}
 

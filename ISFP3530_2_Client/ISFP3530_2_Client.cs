@@ -11,8 +11,8 @@ namespace ISFP3530_2_Client
 	/// Late-bound IDispatch interface for COM callers; member order and signatures make up the
 	/// contract those callers rely on.
 	/// </summary>
-	[ComVisibleAttribute(true),
-	InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
+	[ComVisible(true),
+	InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 	public interface IISFP3530_2_Client
 	{
 		bool Create(string ServerName, int Port);
@@ -46,8 +46,8 @@ namespace ISFP3530_2_Client
 	/// Exposed to COM only through the dispatch interface; each method writes a single text line to
 	/// the server.
 	/// </summary>
-	[ComVisibleAttribute(true),
-	ClassInterfaceAttribute(ClassInterfaceType.None)]
+	[ComVisible(true),
+	ClassInterface(ClassInterfaceType.None)]
 	public class ISFP3530_2_Client : IISFP3530_2_Client
 	{
 		public const char sep = '|';

@@ -72,7 +72,7 @@ namespace ISFP3530_2_Client
 					throw new ArgumentException("A field may not hold '|' or a line break");
 				}
 				s += str;
-				s += '|';
+				s += sep;
 			}
 			if (s.Length > 0) {
 				// Drops the trailing separator added after the last field; with no arguments the

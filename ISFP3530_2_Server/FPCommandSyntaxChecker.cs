@@ -113,8 +113,7 @@ namespace ISFP3530_2_Server
 			}
 			else
 			{
-				Exception e = new Exception("Unrecognized command : "+cmd_arr[0]);
-				throw e;
+				throw new Exception("Unrecognized command : "+cmd_arr[0]);
 			}
 
 		}

@@ -61,7 +61,7 @@ namespace ISFP3530_2_Server
 			{
 				if (FPServerService.DebugMode)
 				{
-					FPServerService.id.WriteLogEntry(Global_fpqe.QID,"Exception : "+e.ToString());
+					FPServerService.Instance.WriteLogEntry(Global_fpqe.QID,"Exception : "+e.ToString());
 				}
 				Global_fpqe.TestPassed = false;
 			}
@@ -89,7 +89,7 @@ namespace ISFP3530_2_Server
 				}
 				catch (Exception e)
 				{
-					FPServerService.id.WriteLogEntry(fpqe.QID,"Exception : "+e.ToString());
+					FPServerService.Instance.WriteLogEntry(fpqe.QID,"Exception : "+e.ToString());
 
 					fpqe.TestPassed=false;
 				}
@@ -99,14 +99,14 @@ namespace ISFP3530_2_Server
 
 		public void CheckQueueElement(string fp_cmd)
 		{
-			FPServerService.id.WriteLogEntry(Global_fpqe.QID,"Checking : "+fp_cmd);
+			FPServerService.Instance.WriteLogEntry(Global_fpqe.QID,"Checking : "+fp_cmd);
 			string[] cmd_arr = fp_cmd.Split(FPServerService.FPCmdSeparator);
 			int i;
 
 			// Keys are stored upper-case, so command names match in any case.
 			if (Pattern.ContainsKey(cmd_arr[0].ToUpper()))
 			{
-				FPServerService.id.WriteLogEntry(Global_fpqe.QID,"Check Syntax for : "+cmd_arr[0].ToUpper());
+				FPServerService.Instance.WriteLogEntry(Global_fpqe.QID,"Check Syntax for : "+cmd_arr[0].ToUpper());
 				i =Pattern.IndexOfKey(cmd_arr[0].ToUpper());
 				CheckPattern(fp_cmd,(string) Pattern.GetByIndex(i));
 				

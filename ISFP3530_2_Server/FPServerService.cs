@@ -12,7 +12,7 @@ namespace ISFP3530_2_Server
 	{
 		public const char FPCmdSeparator = '|';
 		public static bool DebugMode;
-		public static FPServerService id;
+		public static FPServerService Instance;
 
 		internal int LastQID = 0;
 		private TcpListener Listener;
@@ -35,7 +35,7 @@ namespace ISFP3530_2_Server
 			Log = new StreamWriter(ConfigurationManager.AppSettings["LogFile"], true);
 			Log.AutoFlush = true;
 			Printer = new FiscalPrinter(ConfigurationManager.AppSettings["PrinterFile"]);
-			id = this;
+			Instance = this;
 			Listener = new TcpListener(IPAddress.Any, int.Parse(ConfigurationManager.AppSettings["Port"]));
 			Listener.Start();
 			Thread listen = new Thread(new ThreadStart(Listen));
